@@ -229,7 +229,7 @@ public sealed class LauncherForm : Form
             using var httpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
             httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("OpenMuLauncherApp", "0.1"));
 
-            await using Stream stream = await httpClient.GetStreamAsync(_settings.ManifestUrl);
+            using Stream stream = await httpClient.GetStreamAsync(_settings.ManifestUrl);
             // Uses the same serializer options as the local files, so the remote and installed
             // manifests parse identically. A JSON "null" body becomes an exception and goes to the
             // catch branch.
