@@ -98,6 +98,21 @@ public sealed class LauncherFormTests
         Assert.True(WaitFor(() => File.Exists(marker)));
     }
 
+    [Fact]
+    public void PlayStartsTheClientInItsFolderWithTheResolvedServer()
+    {
+        string startedWith = Path.Combine(BaseDirectory, "Client", "started-with.txt");
+        File.Delete(startedWith);
+        WriteScript("Client/main.exe", "echo \"$@\" > started-with.txt");
+        WriteFile("LauncherData/installed-manifest.json", """{ "version": "1.0.0", "game": { "entryExecutable": "Client/main.exe" } }""");
+        WriteSettings($"http://127.0.0.1:{FreePort()}/feed.json", "https://portal.example/");
+
+        RunLauncher(form => Click(form, "Play"));
+
+        Assert.True(WaitFor(() => File.Exists(startedWith) && File.ReadAllText(startedWith).Length > 0));
+        Assert.Equal("connect /u127.127.127.127 /p44405\n", File.ReadAllText(startedWith));
+    }
+
     private static void WriteSettings(string manifestUrl, string portalUrl)
     {
         WriteFile("launcher-settings.json", $$"""{ "manifestUrl": "{{manifestUrl}}", "gameHost": "localhost", "gamePort": 44405, "portalUrl": "{{portalUrl}}" }""");
