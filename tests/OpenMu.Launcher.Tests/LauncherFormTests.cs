@@ -40,7 +40,6 @@ public sealed class LauncherFormTests
 
     public LauncherFormTests()
     {
-        File.Delete(Path.Combine(BaseDirectory, "launcher-settings.json"));
         if (Directory.Exists(Path.Combine(BaseDirectory, "LauncherData")))
         {
             Directory.Delete(Path.Combine(BaseDirectory, "LauncherData"), true);
